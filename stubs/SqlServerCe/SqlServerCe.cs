@@ -1,0 +1,180 @@
+// Stand-in for SQL Server Compact (System.Data.SqlServerCe), whose engine is not to be had on this
+// machine. It holds only the members that the library and its tests call, and hands the work on to
+// SQLite through Mono.Data.Sqlite: the database file is a SQLite file.
+using System.Data.Common;
+using System.Globalization;
+using System.IO;
+using Mono.Data.Sqlite;
+
+namespace System.Data.SqlServerCe
+{
+	public class SqlCeEngine
+	{
+		private string _File;
+
+		public SqlCeEngine(string connectionString)
+		{
+			this._File = SqlCeConnection.DataSource(connectionString);
+		}
+
+		public void CreateDatabase()
+		{
+			if (File.Exists(this._File))
+			{
+				throw new IOException("The database file already exists: " + this._File);
+			}
+			SqliteConnection.CreateFile(this._File);
+		}
+	}
+
+	public class SqlCeConnection : IDisposable
+	{
+		private string _ConnectionString;
+		internal SqliteConnection Connection;
+
+		public SqlCeConnection(string connectionString)
+		{
+			this._ConnectionString = connectionString;
+			SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder();
+			builder.DataSource = DataSource(connectionString);
+			// Open never creates a file; only SqlCeEngine does.
+			builder.FailIfMissing = true;
+			this.Connection = new SqliteConnection(builder.ConnectionString);
+		}
+
+		public string ConnectionString
+		{
+			get
+			{
+				return this._ConnectionString;
+			}
+		}
+
+		public ConnectionState State
+		{
+			get
+			{
+				return this.Connection.State;
+			}
+		}
+
+		public void Open()
+		{
+			this.Connection.Open();
+		}
+
+		public void Close()
+		{
+			this.Connection.Close();
+		}
+
+		public void Dispose()
+		{
+			this.Connection.Dispose();
+		}
+
+		internal static string DataSource(string connectionString)
+		{
+			DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
+			builder.ConnectionString = connectionString;
+			return (string)builder["Data Source"];
+		}
+	}
+
+	public class SqlCeCommand
+	{
+		private SqliteCommand _Command;
+		private SqlCeParameterCollection _Parameters;
+
+		public SqlCeCommand(string commandText, SqlCeConnection connection)
+		{
+			this._Command = new SqliteCommand(commandText, connection.Connection);
+			this._Parameters = new SqlCeParameterCollection(this._Command.Parameters);
+		}
+
+		public string CommandText
+		{
+			get
+			{
+				return this._Command.CommandText;
+			}
+			set
+			{
+				this._Command.CommandText = value;
+			}
+		}
+
+		public SqlCeParameterCollection Parameters
+		{
+			get
+			{
+				return this._Parameters;
+			}
+		}
+
+		public int ExecuteNonQuery()
+		{
+			return this._Command.ExecuteNonQuery();
+		}
+
+		public SqlCeDataReader ExecuteReader()
+		{
+			return new SqlCeDataReader(this._Command.ExecuteReader());
+		}
+	}
+
+	public class SqlCeParameterCollection
+	{
+		private SqliteParameterCollection _Parameters;
+
+		internal SqlCeParameterCollection(SqliteParameterCollection parameters)
+		{
+			this._Parameters = parameters;
+		}
+
+		public void AddWithValue(string parameterName, object value)
+		{
+			this._Parameters.AddWithValue(parameterName, value);
+		}
+	}
+
+	public class SqlCeDataReader
+	{
+		private SqliteDataReader _Reader;
+
+		internal SqlCeDataReader(SqliteDataReader reader)
+		{
+			this._Reader = reader;
+		}
+
+		public bool Read()
+		{
+			return this._Reader.Read();
+		}
+
+		public void Close()
+		{
+			this._Reader.Close();
+		}
+
+		/// <summary>
+		/// Values come typed by the column's declared type; a column the result lacks throws
+		/// IndexOutOfRangeException.
+		/// </summary>
+		public object this[string name]
+		{
+			get
+			{
+				int i = this._Reader.GetOrdinal(name);
+				// SQLite keeps a datetime as the text it was written with, which may be the current
+				// culture's DateTime.ToString() form that Mono.Data.Sqlite does not parse.
+				if (i >= 0 && !this._Reader.IsDBNull(i)
+					&& this._Reader.GetDataTypeName(i).Equals("datetime", StringComparison.OrdinalIgnoreCase))
+				{
+					return DateTime.Parse(this._Reader.GetString(i), CultureInfo.CurrentCulture);
+				}
+				return this._Reader[name];
+			}
+		}
+	}
+}
