@@ -760,7 +760,8 @@ namespace PostTimeAppLib.Database
 			System.Data.SqlServerCe.SqlCeDataReader dr=tdbi.ExecuteReader(strcmd);
 			if(dr!=null)
 			{
-				while(dr.Read())
+				bsuccess=true;
+				while(bsuccess&&dr.Read())
 				{
 					// The old EventAttr table has a SoundsOn column instead of SoundLevel and
 					// SoundThemeId. SoundsOn true becomes SoundLevel 0, false becomes 2, and
@@ -810,9 +811,8 @@ namespace PostTimeAppLib.Database
 						(dr["BetweenTimer"].Equals(true)?1:0).ToString()+","+
 						(dr["Status"].Equals(true)?1:0).ToString()+
 						")";
-					// bsuccess holds only the result of the last insert, so an earlier failed row
-					// is masked by a later success. An empty source table leaves it false, which
-					// makes PopulateTables report failure.
+					// The first failed insert stops the copy and returns false. An empty source
+					// table copies nothing and succeeds.
 					bsuccess=this.LocalDbi.ExecuteCommand(strcmd);
 				}
 				dr.Close();
@@ -829,7 +829,8 @@ namespace PostTimeAppLib.Database
 			System.Data.SqlServerCe.SqlCeDataReader dr=tdbi.ExecuteReader(strcmd);
 			if(dr!=null)
 			{
-				while(dr.Read())
+				bsuccess=true;
+				while(bsuccess&&dr.Read())
 				{
 					// This uses the same SoundsOn mapping as loadEventAttr. Status is copied as
 					// its number because it is tinyint in both tables here, unlike the bit Status
@@ -884,8 +885,7 @@ namespace PostTimeAppLib.Database
 						(dr["BetweenTimer"].Equals(true)?1:0).ToString()+","+
 						dr["Status"].ToString()+
 						")";
-					// As in loadEventAttr, only the last row decides the result, and an empty
-					// source table returns false.
+					// As in loadEventAttr, the first failed insert stops the copy.
 					bsuccess=this.LocalDbi.ExecuteCommand(strcmd);
 				}
 				dr.Close();

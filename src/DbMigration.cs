@@ -75,8 +75,8 @@ namespace PostTimeAppLib.Database
 					}
 					catch (System.Exception)
 					{
-						// Older designs named this column DbLevel; if neither parses, the copy and
-						// rebuild are skipped below.
+						// Older designs named this column DbLevel; if neither parses, Upgrade
+						// returns false below and leaves the file as it is.
 						try
 						{
 							release = Int16.Parse(reader["DbLevel"].ToString());
@@ -97,6 +97,10 @@ namespace PostTimeAppLib.Database
 			// The connection must be closed before the file is moved, or the move can fail on a
 			// file still held open.
 			dbix.CloseConnection();
+			if (!goodFetch)
+			{
+				return false;
+			}
 
 			// Make a copy of the database before making changes
 			string backupFile = file;

@@ -30,7 +30,7 @@ namespace PostTimeAppLib.Database
 		public SqlCeDbi(OutputPanel op, bool verbose)
 		{
 			this.Output = op;
-			this.HaveOutput = true;
+			this.HaveOutput = (op != null);
 			this.Verbose = verbose;
 		}
 
