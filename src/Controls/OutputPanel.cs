@@ -12,7 +12,7 @@ namespace PostTimeAppLib.Controls
 		{
 			this.Multiline = true;
 			this.ReadOnly = true;
-			this.ScrollBars = ScrollBars.Both;
+			this.ScrollBars = ScrollBars.Vertical;
 		}
 
 		public void AppendLine(string line)
