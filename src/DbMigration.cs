@@ -104,31 +104,28 @@ namespace PostTimeAppLib.Database
 
 			// Make a copy of the database before making changes
 			string backupFile = file;
-			if (goodFetch)
+			// Version 3 release 1 gives "x.sdf.org31"; digits run together, so 3/11 and 31/1
+			// give the same name.
+			backupFile = backupFile + ".org" + version.ToString() + release.ToString();
+			try
 			{
-				// Version 3 release 1 gives "x.sdf.org31"; digits run together, so 3/11 and 31/1
-				// give the same name.
-				backupFile = backupFile + ".org" + version.ToString() + release.ToString();
-				try
-				{
-					// Moving then copying keeps the original as the backup, and the working file
-					// is a fresh copy of it.
-					File.Move(file, backupFile);
-				}
-				catch (Exception e)
-				{
-					LastException = e;
-					return false;
-				}
-				try
-				{
-					File.Copy(backupFile, file);
-				}
-				catch (Exception e)
-				{
-					LastException = e;
-					return false;
-				}
+				// Moving then copying keeps the original as the backup, and the working file
+				// is a fresh copy of it.
+				File.Move(file, backupFile);
+			}
+			catch (Exception e)
+			{
+				LastException = e;
+				return false;
+			}
+			try
+			{
+				File.Copy(backupFile, file);
+			}
+			catch (Exception e)
+			{
+				LastException = e;
+				return false;
 			}
 
 			// Open db
@@ -159,27 +156,23 @@ namespace PostTimeAppLib.Database
 			}
 
 			// Rebuild basic db structures with a current build of the source
+			DatabaseActions31 dbia3x = new DatabaseActions31(_OutputPanel);
+
+			DatabaseActions31.BuildInfo binfo = new DatabaseActions31.BuildInfo();
+			binfo.Version = this.DbVersion;
+			binfo.Release = this.DbRelease;
+			binfo.Build = this.DbBuild;
+			// Tables are rebuilt with this app's version, release and build, not the ones read
+			// from the file.
+			goodFetch = dbia3x.CreateTables(file, binfo, true);
+
+			// Copy data to db from previous build
 
 			if (goodFetch)
 			{
-				DatabaseActions31 dbia3x = new DatabaseActions31(_OutputPanel);
-
-				DatabaseActions31.BuildInfo binfo = new DatabaseActions31.BuildInfo();
-				binfo.Version = this.DbVersion;
-				binfo.Release = this.DbRelease;
-				binfo.Build = this.DbBuild;
-				// Tables are rebuilt with this app's version, release and build, not the ones read
-				// from the file.
-				goodFetch = dbia3x.CreateTables(file, binfo, true);
-
-				// Copy data to db from previous build
-
-				if (goodFetch)
-				{
-					// Data is read from the untouched backup, since the working file's old tables
-					// are gone.
-					goodFetch = dbia3x.PopulateTables(file, backupFile);
-				}
+				// Data is read from the untouched backup, since the working file's old tables
+				// are gone.
+				goodFetch = dbia3x.PopulateTables(file, backupFile);
 			}
 
 			return goodFetch;
