@@ -67,6 +67,12 @@ namespace PostTimeAppLib.Database
 			{
 				try
 				{
+					// The database itself is never a backup's target, since it would be deleted
+					// before the copy.
+					if (Path.GetFullPath(dialog.FileName).Equals(Path.GetFullPath(database), StringComparison.OrdinalIgnoreCase))
+					{
+						throw new IOException("The backup cannot replace the database itself: " + database);
+					}
 					// The user already agreed to overwrite through OverwritePrompt, and File.Copy
 					// will not replace an existing file.
 					if (File.Exists(dialog.FileName))

@@ -36,8 +36,9 @@ namespace PostTimeAppLib.Database.Tests
 		}
 
 		// Runs the backup and presses the dialog's named button from a timer, once the dialog
-		// stands centred over the parent or after five seconds; dialog is where it stood then.
-		private string Run(Backup backup, string database, string button, out Rectangle dialog)
+		// stands centred over the parent or after five seconds, having typed name first when one
+		// is given; an overwrite prompt that follows is answered OK. dialog is where it stood then.
+		private string Run(Backup backup, string database, string button, out Rectangle dialog, string name = null)
 		{
 			Rectangle seen = Rectangle.Empty;
 			int ticks = 0;
@@ -45,12 +46,25 @@ namespace PostTimeAppLib.Database.Tests
 			timer.Interval = 100;
 			timer.Tick += delegate
 			{
-				Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
-				if (form != null && (form.Location == this.Centred(form.Size) || ++ticks == 50))
+				Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal);
+				if (form != null && seen.IsEmpty && (form.Location == this.Centred(form.Size) || ++ticks == 50))
 				{
-					timer.Stop();
 					seen = form.Bounds;
-					form.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+					if (name != null)
+					{
+						// The file name box, which holds the offered name.
+						form.Controls.OfType<ComboBox>().First(c => c.Text.EndsWith(".sdf")).Text = name;
+					}
+					// Pressed after this tick, so that the timer goes on ticking for a prompt.
+					form.BeginInvoke(new MethodInvoker(form.Controls.OfType<Button>().First(b => b.Text == button).PerformClick));
+				}
+				else if (form != null && !seen.IsEmpty)
+				{
+					Button ok = form.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "OK");
+					if (ok != null)
+					{
+						ok.PerformClick();
+					}
 				}
 			};
 			timer.Start();
@@ -90,6 +104,12 @@ namespace PostTimeAppLib.Database.Tests
 			Assert.Equal(String.Empty, Run(backup, Path.Combine(this._Folder, "missing.sdf"), "Save", out dialog));
 			Assert.Equal(DialogResult.OK, backup.Result);
 			Assert.IsType<FileNotFoundException>(backup.LastException);
+
+			// Choosing the database itself and agreeing to overwrite it leaves it as it was.
+			Assert.Equal(String.Empty, Run(backup, this._Database, "Save", out dialog, "race.sdf"));
+			Assert.Equal(DialogResult.OK, backup.Result);
+			Assert.IsType<IOException>(backup.LastException);
+			Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(this._Database));
 		}
 	}
 }
