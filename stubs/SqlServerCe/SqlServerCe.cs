@@ -1,6 +1,7 @@
 // Stand-in for SQL Server Compact (System.Data.SqlServerCe), whose engine is not to be had on this
 // machine. It holds only the members that the library and its tests call, and hands the work on to
 // SQLite through Mono.Data.Sqlite: the database file is a SQLite file.
+using System.Collections.Generic;
 using System.Data.Common;
 using System.Globalization;
 using System.IO;
@@ -31,6 +32,7 @@ namespace System.Data.SqlServerCe
 	{
 		private string _ConnectionString;
 		internal SqliteConnection Connection;
+		internal List<SqliteCommand> Commands = new List<SqliteCommand>();
 
 		public SqlCeConnection(string connectionString)
 		{
@@ -63,8 +65,17 @@ namespace System.Data.SqlServerCe
 			this.Connection.Open();
 		}
 
+		/// <summary>
+		/// SQLite keeps the file open while a command made on the connection holds a prepared
+		/// statement, so those commands are disposed first.
+		/// </summary>
 		public void Close()
 		{
+			foreach (SqliteCommand command in this.Commands)
+			{
+				command.Dispose();
+			}
+			this.Commands.Clear();
 			this.Connection.Close();
 		}
 
@@ -89,6 +100,7 @@ namespace System.Data.SqlServerCe
 		public SqlCeCommand(string commandText, SqlCeConnection connection)
 		{
 			this._Command = new SqliteCommand(commandText, connection.Connection);
+			connection.Commands.Add(this._Command);
 			this._Parameters = new SqlCeParameterCollection(this._Command.Parameters);
 		}
 
