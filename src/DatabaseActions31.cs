@@ -741,13 +741,14 @@ namespace PostTimeAppLib.Database
 						"ShowLegends="+(dr["ShowLegends"].Equals(true)?1:0).ToString()+","+
 						"ShowPayouts="+(dr["ShowPayouts"].Equals(true)?1:0).ToString()+","+
 						"ShowCallVideo="+(dr["ShowCallVideo"].Equals(true)?1:0).ToString()+","+
-						"StartTime='"+dr["StartTime"].ToString()+"',"+
+						"StartTime='"+((System.DateTime)dr["StartTime"]).ToString("yyyy-MM-dd HH:mm:ss.fff",System.Globalization.CultureInfo.InvariantCulture)+"',"+
 						"RaceInterval="+dr["RaceInterval"].ToString()+","+
 						"BetweenTimer="+(dr["BetweenTimer"].Equals(true)?1:0).ToString();
 					bsuccess=this.LocalDbi.ExecuteCommand(strcmd);
 				}
 				dr.Close();
 			}
+			tdbi.CloseConnection();
 			return(bsuccess);
 		}
 
@@ -767,7 +768,8 @@ namespace PostTimeAppLib.Database
 					// SoundThemeId. SoundsOn true becomes SoundLevel 0, false becomes 2, and
 					// SoundThemeId is always written as 1. A bit read as DBNull or false becomes 0
 					// through Equals(true). Text columns that are DBNull become an empty string
-					// instead of NULL, because DBNull.ToString() is empty.
+					// instead of NULL, because DBNull.ToString() is empty; the nullable takes stay
+					// NULL.
 					strcmd="insert into EventAttr "+
 						"(EventId,EventName,EventMessage,EventPassword,ValueSymbol,HouseTake,ExoticTake,BankTake,TotalRaces,PayoutControl,DailyDoubleEnabled,DailyDoublePrize,DailyDoubleMessage,LateDoubleEnabled,LateDoublePrize,LateDoubleRace,LateDoubleMessage,DoublesBetAmount,DoublesPrizeMin,RollDoubles,SweepEnabled,SweepRaces,SweepPicks,SweepPrize,SweepPrizeMin,SweepBetAmount,SweepMessage,SoundLevel,SoundThemeId,ShowOdds,ShowBoard,ShowMessage,ShowLegends,ShowPayouts,ShowCallVideo,AutoStartRace,StartTime,RaceInterval,BetweenTimer,Status) values "+
 						" ("+
@@ -777,8 +779,8 @@ namespace PostTimeAppLib.Database
 						dr["EventPassword"].ToString().Replace("'","''")+"','"+
 						dr["ValueSymbol"].ToString().Replace("'","''")+"',"+
 						dr["HouseTake"].ToString()+","+
-						dr["ExoticTake"].ToString()+","+
-						dr["BankTake"].ToString()+","+
+						(dr["ExoticTake"].Equals(System.DBNull.Value)?"NULL":dr["ExoticTake"].ToString())+","+
+						(dr["BankTake"].Equals(System.DBNull.Value)?"NULL":dr["BankTake"].ToString())+","+
 						dr["TotalRaces"].ToString()+","+
 						dr["PayoutControl"].ToString()+","+
 						(dr["DailyDoubleEnabled"].Equals(true)?1:0).ToString()+","+
@@ -806,7 +808,7 @@ namespace PostTimeAppLib.Database
 						(dr["ShowPayouts"].Equals(true)?1:0).ToString()+","+
 						(dr["ShowCallVideo"].Equals(true)?1:0).ToString()+","+
 						(dr["AutoStartRace"].Equals(true)?1:0).ToString()+",'"+
-						dr["StartTime"].ToString()+"',"+
+						((System.DateTime)dr["StartTime"]).ToString("yyyy-MM-dd HH:mm:ss.fff",System.Globalization.CultureInfo.InvariantCulture)+"',"+
 						dr["RaceInterval"].ToString()+","+
 						(dr["BetweenTimer"].Equals(true)?1:0).ToString()+","+
 						(dr["Status"].Equals(true)?1:0).ToString()+
@@ -817,6 +819,7 @@ namespace PostTimeAppLib.Database
 				}
 				dr.Close();
 			}
+			tdbi.CloseConnection();
 			return(bsuccess);
 		}
 
@@ -845,8 +848,8 @@ namespace PostTimeAppLib.Database
 						dr["EventCode"].ToString().Replace("'","''")+"','"+
 						dr["ValueSymbol"].ToString().Replace("'","''")+"',"+
 						dr["HouseTake"].ToString()+","+
-						dr["ExoticTake"].ToString()+","+
-						dr["BankTake"].ToString()+","+
+						(dr["ExoticTake"].Equals(System.DBNull.Value)?"NULL":dr["ExoticTake"].ToString())+","+
+						(dr["BankTake"].Equals(System.DBNull.Value)?"NULL":dr["BankTake"].ToString())+","+
 						dr["TotalRaces"].ToString()+","+
 						dr["PayoutControl"].ToString()+","+
 						dr["LastTicketNbr"].ToString()+","+
@@ -880,7 +883,7 @@ namespace PostTimeAppLib.Database
 						(dr["ShowPayouts"].Equals(true)?1:0).ToString()+","+
 						(dr["ShowCallVideo"].Equals(true)?1:0).ToString()+","+
 						(dr["AutoStartRace"].Equals(true)?1:0).ToString()+",'"+
-						dr["StartTime"].ToString()+"',"+
+						((System.DateTime)dr["StartTime"]).ToString("yyyy-MM-dd HH:mm:ss.fff",System.Globalization.CultureInfo.InvariantCulture)+"',"+
 						dr["RaceInterval"].ToString()+","+
 						(dr["BetweenTimer"].Equals(true)?1:0).ToString()+","+
 						dr["Status"].ToString()+
@@ -890,6 +893,7 @@ namespace PostTimeAppLib.Database
 				}
 				dr.Close();
 			}
+			tdbi.CloseConnection();
 			return(bsuccess);
 		}
 

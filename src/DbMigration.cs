@@ -94,12 +94,23 @@ namespace PostTimeAppLib.Database
 				}
 				reader.Close();
 			}
+			else
+			{
+				LastException = dbix.LastException;
+				goodFetch = false;
+			}
 			// The connection must be closed before the file is moved, or the move can fail on a
 			// file still held open.
 			dbix.CloseConnection();
 			if (!goodFetch)
 			{
 				return false;
+			}
+			// A file already at this app's design has nothing to migrate; its event tables lack
+			// the older SoundsOn column that the copy reads.
+			if (version == this.DbVersion && release == this.DbRelease)
+			{
+				return true;
 			}
 
 			// Make a copy of the database before making changes
@@ -140,20 +151,24 @@ namespace PostTimeAppLib.Database
 			if (!dbix.ExecuteCommand(q))
 			{
 				LastException = dbix.LastException;
+				dbix.CloseConnection();
 				return false;
 			}
 			q = "drop table EventAttr";
 			if (!dbix.ExecuteCommand(q))
 			{
 				LastException = dbix.LastException;
+				dbix.CloseConnection();
 				return false;
 			}
 			q = "drop table EventDetail";
 			if (!dbix.ExecuteCommand(q))
 			{
 				LastException = dbix.LastException;
+				dbix.CloseConnection();
 				return false;
 			}
+			dbix.CloseConnection();
 
 			// Rebuild basic db structures with a current build of the source
 			DatabaseActions31 dbia3x = new DatabaseActions31(_OutputPanel);

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using PostTimeAppLib.Controls;
 using Xunit;
 
@@ -111,6 +113,20 @@ namespace PostTimeAppLib.Database.Tests
 			return rows;
 		}
 
+		[DllImport("libc")]
+		private static extern int readlink(string path, byte[] buffer, int size);
+
+		// How many of this process's file descriptors stand open on file, as Linux's /proc tells.
+		private static int OpenHandles(string file)
+		{
+			byte[] buffer = new byte[4096];
+			return Directory.GetFiles("/proc/self/fd").Count(fd =>
+			{
+				int length = readlink(fd, buffer, buffer.Length);
+				return length > 0 && Encoding.UTF8.GetString(buffer, 0, length) == file;
+			});
+		}
+
 		[Fact]
 		public void CreateDatabase_MakesTheTablesAndSeedsTheSettingsRow()
 		{
@@ -212,33 +228,40 @@ namespace PostTimeAppLib.Database.Tests
 			DateTime start = new DateTime(2015, 3, 4, 19, 30, 0);
 			Execute(file, "update ApplicationAttr set PasswordProtect = @p0, AdminPassword = @p1, RaceInterval = @p2, StartTime = @p3", true, "se'cret", 12, start);
 			Insert(file, "EventAttr", EventColumns, 1, "Bob's night", true, true, start);
-			Insert(file, "EventAttr", EventColumns, 2, "Second", false, false, start);
+			Insert(file, "EventAttr", EventColumns, 2, "Second", false, false, start, "$", 0, DBNull.Value, DBNull.Value);
 			Insert(file, "EventDetail", DetailColumns, 1, 20150304, true, true, start);
-			Insert(file, "EventDetail", DetailColumns, 2, 20150305, false, false, start);
+			Insert(file, "EventDetail", DetailColumns, 2, 20150305, false, false, start, 0, "A", "$", 0, DBNull.Value, DBNull.Value);
 			Insert(file, "RaceAttr", "EventId,RaceNbr,BetAmount", 1, 2, 5);
 
 			Assert.True(new DbMigration(this._Panel, 3, 1, "b").Upgrade(file));
 
+			Assert.Equal(0, OpenHandles(file));
 			Assert.Equal((byte)5, Rows(file + ".org25", "select * from ApplicationAttr", "DbLevel").Single()[0]);
 			Assert.Equal(2, Rows(file + ".org25", "select * from EventAttr", "SoundsOn").Count);
 			Assert.Equal(new object[] { (byte)3, (byte)1, "b", true, "se'cret", (short)12, start },
 				Rows(file, "select * from ApplicationAttr", "DbVersion", "DbRelease", "DbBuild", "PasswordProtect", "AdminPassword", "RaceInterval", "StartTime").Single());
 			foreach (string table in new string[] { "EventAttr", "EventDetail" })
 			{
-				List<object[]> events = Rows(file, "select * from " + table + " order by EventId", "EventId", "SoundLevel", "SoundThemeId", "ShowOdds", "StartTime");
-				Assert.Equal(new object[] { (byte)1, (byte)0, (short)1, true, start }, events[0]);
-				Assert.Equal(new object[] { (byte)2, (byte)2, (short)1, false, start }, events[1]);
+				List<object[]> events = Rows(file, "select * from " + table + " order by EventId", "EventId", "SoundLevel", "SoundThemeId", "ShowOdds", "StartTime", "ExoticTake", "BankTake");
+				Assert.Equal(new object[] { (byte)1, (byte)0, (short)1, true, start, (byte)0, (byte)0 }, events[0]);
+				// Unset takes stay unset.
+				Assert.Equal(new object[] { (byte)2, (byte)2, (short)1, false, start, DBNull.Value, DBNull.Value }, events[1]);
 			}
 			Assert.Equal("Bob's night", Rows(file, "select * from EventAttr order by EventId", "EventName")[0][0]);
 			Assert.Equal(new object[] { (byte)1, (byte)2, (byte)5 }, Rows(file, "select * from RaceAttr", "EventId", "RaceNbr", "BetAmount").Single());
 		}
 
 		[Fact]
-		public void Upgrade_OfAFileWithNoEventsSucceeds_WithNoSettingsRowFailsAndLeavesTheFile()
+		public void Upgrade_OfAFileWithNoEventsSucceeds_OfACurrentFileKeepsItsEvents_WithNoSettingsRowFailsAndLeavesTheFile()
 		{
 			string noEvents = this.OlderDatabase("noevents.sdf");
 			Assert.True(new DbMigration(this._Panel, 3, 1, "b").Upgrade(noEvents));
 			Assert.Equal((byte)1, Rows(noEvents, "select * from ApplicationAttr", "DbRelease").Single()[0]);
+
+			string current = this.NewDatabase("current.sdf", 3, 1, "a");
+			Insert(current, "EventAttr", EventColumns.Replace("SoundsOn", "SoundLevel,SoundThemeId"), 1, "Friday", 2, 3);
+			Assert.True(new DbMigration(this._Panel, 3, 1, "b").Upgrade(current));
+			Assert.Equal(new object[] { "Friday", (byte)2, (short)3 }, Rows(current, "select * from EventAttr", "EventName", "SoundLevel", "SoundThemeId").Single());
 
 			string noRow = this.OlderDatabase("norow.sdf");
 			Execute(noRow, "delete from ApplicationAttr");
