@@ -87,8 +87,8 @@ namespace PostTimeAppLib.Database
 				}
 				return false;
 			}
-			// A new file leaves no open connection, so the next OpenConnection builds one.
-			DatabaseConnection = null;
+			// Any open connection is closed, so the next OpenConnection builds one.
+			CloseConnection();
 			return true;
 		}
 
