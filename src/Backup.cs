@@ -40,16 +40,16 @@ namespace PostTimeAppLib.Database
 			_LastException = null;
 
 			// Generate a backup filename using database's file name and current date
-			string vals = String.Format("{0:yyyy-MM-dd}", DateTime.Today);
-			string bpath = Path.GetFileName(database) + "_" + vals;
-			string bfa = bpath + ".sdf";
+			string today = String.Format("{0:yyyy-MM-dd}", DateTime.Today);
+			string backupName = Path.GetFileName(database) + "_" + today;
+			string backupFile = backupName + ".sdf";
 			int i = 0;
 			// Adds "_1", "_2"... until a free name appears in the database's folder, stopping
 			// after 10000 tries even if the name is still taken.
-			while (File.Exists(Path.GetDirectoryName(database) + "\\" + bfa) && i < 10000)
+			while (File.Exists(Path.GetDirectoryName(database) + "\\" + backupFile) && i < 10000)
 			{
 				i++;
-				bfa = bpath + "_" + i.ToString() + ".sdf";
+				backupFile = backupName + "_" + i.ToString() + ".sdf";
 			}
 
 			SaveFileDialog dialog = new SaveFileDialog();
@@ -57,7 +57,7 @@ namespace PostTimeAppLib.Database
 			dialog.InitialDirectory = Path.GetDirectoryName(database);
 			dialog.Filter = "CE data|*.sdf|All Files (*.*)|*.*";
 			dialog.DefaultExt = "sdf";
-			dialog.FileName = bfa;
+			dialog.FileName = backupFile;
 			dialog.OverwritePrompt = true;
 			using (new DialogCenteringService(_Parent)) // Activates dialog centering; disposes itself on leaving using scope
 			{
