@@ -167,7 +167,7 @@ namespace PostTimeAppLib.Database
 			if (DatabaseConnection != null)
 			{
 				// A connection that was never opened is dropped without Close or Dispose.
-				if (DatabaseConnection.State.ToString().Equals("Open"))
+				if (DatabaseConnection.State.Equals(ConnectionState.Open))
 				{
 					if (HaveOutput && Verbose)
 					{
@@ -223,8 +223,7 @@ namespace PostTimeAppLib.Database
 			DatabaseCommand.CommandText = sql;
 			try
 			{
-				SqlCeDataReader result = DatabaseCommand.ExecuteReader();
-				return result;
+				return DatabaseCommand.ExecuteReader();
 			}
 			catch (Exception e)
 			{
