@@ -49,8 +49,8 @@ namespace PostTimeAppLib.Database
 				file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file.Substring(16));
 			}
 
-			SqlCeDbi dbix = new SqlCeDbi(this._OutputPanel, false);
-			if (!dbix.OpenConnection(file))
+			SqlCeDbi dbi = new SqlCeDbi(this._OutputPanel, false);
+			if (!dbi.OpenConnection(file))
 			{
 				return false;
 			}
@@ -59,9 +59,8 @@ namespace PostTimeAppLib.Database
 			int version = 0;
 			int release = 0;
 			bool goodFetch = true;
-			String q;
-			q = "select * from ApplicationAttr";
-			SqlCeDataReader reader = dbix.ExecuteReader(q);
+			String q = "select * from ApplicationAttr";
+			SqlCeDataReader reader = dbi.ExecuteReader(q);
 			if (reader != null)
 			{
 				if (reader.Read())
@@ -73,7 +72,7 @@ namespace PostTimeAppLib.Database
 					{
 						release = Int16.Parse(reader["DbRelease"].ToString());
 					}
-					catch (System.Exception)
+					catch (Exception)
 					{
 						// Older designs named this column DbLevel; if neither parses, Upgrade
 						// returns false below and leaves the file as it is.
@@ -96,12 +95,12 @@ namespace PostTimeAppLib.Database
 			}
 			else
 			{
-				LastException = dbix.LastException;
+				LastException = dbi.LastException;
 				goodFetch = false;
 			}
 			// The connection must be closed before the file is moved, or the move can fail on a
 			// file still held open.
-			dbix.CloseConnection();
+			dbi.CloseConnection();
 			if (!goodFetch)
 			{
 				return false;
@@ -114,10 +113,9 @@ namespace PostTimeAppLib.Database
 			}
 
 			// Make a copy of the database before making changes
-			string backupFile = file;
 			// Version 3 release 1 gives "x.sdf.org31"; digits run together, so 3/11 and 31/1
 			// give the same name.
-			backupFile = backupFile + ".org" + version.ToString() + release.ToString();
+			string backupFile = file + ".org" + version.ToString() + release.ToString();
 			try
 			{
 				// Moving then copying keeps the original as the backup, and the working file
@@ -140,38 +138,38 @@ namespace PostTimeAppLib.Database
 			}
 
 			// Open db
-			if (!dbix.OpenConnection(file))
+			if (!dbi.OpenConnection(file))
 			{
-				LastException = dbix.LastException;
+				LastException = dbi.LastException;
 				return false;
 			}
 
 			// Delete old tables
 			q = "drop table ApplicationAttr";
-			if (!dbix.ExecuteCommand(q))
+			if (!dbi.ExecuteCommand(q))
 			{
-				LastException = dbix.LastException;
-				dbix.CloseConnection();
+				LastException = dbi.LastException;
+				dbi.CloseConnection();
 				return false;
 			}
 			q = "drop table EventAttr";
-			if (!dbix.ExecuteCommand(q))
+			if (!dbi.ExecuteCommand(q))
 			{
-				LastException = dbix.LastException;
-				dbix.CloseConnection();
+				LastException = dbi.LastException;
+				dbi.CloseConnection();
 				return false;
 			}
 			q = "drop table EventDetail";
-			if (!dbix.ExecuteCommand(q))
+			if (!dbi.ExecuteCommand(q))
 			{
-				LastException = dbix.LastException;
-				dbix.CloseConnection();
+				LastException = dbi.LastException;
+				dbi.CloseConnection();
 				return false;
 			}
-			dbix.CloseConnection();
+			dbi.CloseConnection();
 
 			// Rebuild basic db structures with a current build of the source
-			DatabaseActions31 dbia3x = new DatabaseActions31(_OutputPanel);
+			DatabaseActions31 actions = new DatabaseActions31(_OutputPanel);
 
 			DatabaseActions31.BuildInfo binfo = new DatabaseActions31.BuildInfo();
 			binfo.Version = this.DbVersion;
@@ -179,7 +177,7 @@ namespace PostTimeAppLib.Database
 			binfo.Build = this.DbBuild;
 			// Tables are rebuilt with this app's version, release and build, not the ones read
 			// from the file.
-			goodFetch = dbia3x.CreateTables(file, binfo, true);
+			goodFetch = actions.CreateTables(file, binfo, true);
 
 			// Copy data to db from previous build
 
@@ -187,7 +185,7 @@ namespace PostTimeAppLib.Database
 			{
 				// Data is read from the untouched backup, since the working file's old tables
 				// are gone.
-				goodFetch = dbia3x.PopulateTables(file, backupFile);
+				goodFetch = actions.PopulateTables(file, backupFile);
 			}
 
 			return goodFetch;
