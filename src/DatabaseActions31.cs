@@ -714,10 +714,10 @@ namespace PostTimeAppLib.Database
 		private bool updateApplicationAttr(string fromdb)
 		{
 			bool bsuccess=false;
-			SqlCeDbi tdbi=new SqlCeDbi(this.Output,false);
-			tdbi.OpenConnection(fromdb);
+			SqlCeDbi fromDbi=new SqlCeDbi(this.Output,false);
+			fromDbi.OpenConnection(fromdb);
 			string strcmd="select * from ApplicationAttr";
-			System.Data.SqlServerCe.SqlCeDataReader dr=tdbi.ExecuteReader(strcmd);
+			System.Data.SqlServerCe.SqlCeDataReader dr=fromDbi.ExecuteReader(strcmd);
 			// A null reader or an empty ApplicationAttr in the source returns false, and nothing
 			// is updated.
 			if(dr!=null)
@@ -748,17 +748,17 @@ namespace PostTimeAppLib.Database
 				}
 				dr.Close();
 			}
-			tdbi.CloseConnection();
+			fromDbi.CloseConnection();
 			return(bsuccess);
 		}
 
 		private bool loadEventAttr(string fromdb)
 		{
 			bool bsuccess=false;
-			SqlCeDbi tdbi=new SqlCeDbi(this.Output,false);
-			tdbi.OpenConnection(fromdb);
+			SqlCeDbi fromDbi=new SqlCeDbi(this.Output,false);
+			fromDbi.OpenConnection(fromdb);
 			string strcmd="select * from EventAttr";
-			System.Data.SqlServerCe.SqlCeDataReader dr=tdbi.ExecuteReader(strcmd);
+			System.Data.SqlServerCe.SqlCeDataReader dr=fromDbi.ExecuteReader(strcmd);
 			if(dr!=null)
 			{
 				bsuccess=true;
@@ -819,17 +819,17 @@ namespace PostTimeAppLib.Database
 				}
 				dr.Close();
 			}
-			tdbi.CloseConnection();
+			fromDbi.CloseConnection();
 			return(bsuccess);
 		}
 
 		private bool loadEventDetail(string fromdb)
 		{
 			bool bsuccess=false;
-			SqlCeDbi tdbi=new SqlCeDbi(this.Output,false);
-			tdbi.OpenConnection(fromdb);
+			SqlCeDbi fromDbi=new SqlCeDbi(this.Output,false);
+			fromDbi.OpenConnection(fromdb);
 			string strcmd="select * from EventDetail";
-			System.Data.SqlServerCe.SqlCeDataReader dr=tdbi.ExecuteReader(strcmd);
+			System.Data.SqlServerCe.SqlCeDataReader dr=fromDbi.ExecuteReader(strcmd);
 			if(dr!=null)
 			{
 				bsuccess=true;
@@ -893,7 +893,7 @@ namespace PostTimeAppLib.Database
 				}
 				dr.Close();
 			}
-			tdbi.CloseConnection();
+			fromDbi.CloseConnection();
 			return(bsuccess);
 		}
 
