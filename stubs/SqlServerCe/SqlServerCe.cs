@@ -3,7 +3,6 @@
 // SQLite through Mono.Data.Sqlite: the database file is a SQLite file.
 using System.Collections.Generic;
 using System.Data.Common;
-using System.Globalization;
 using System.IO;
 using Mono.Data.Sqlite;
 
@@ -177,14 +176,6 @@ namespace System.Data.SqlServerCe
 		{
 			get
 			{
-				int i = this._Reader.GetOrdinal(name);
-				// SQLite keeps a datetime as the text it was written with, which may be the current
-				// culture's DateTime.ToString() form that Mono.Data.Sqlite does not parse.
-				if (i >= 0 && !this._Reader.IsDBNull(i)
-					&& this._Reader.GetDataTypeName(i).Equals("datetime", StringComparison.OrdinalIgnoreCase))
-				{
-					return DateTime.Parse(this._Reader.GetString(i), CultureInfo.CurrentCulture);
-				}
 				return this._Reader[name];
 			}
 		}
